@@ -8,35 +8,31 @@ using System.Text.Json;
 
 namespace GalvaRa.Simulation;
 
-public readonly record struct Cell(int X, int Z);
-public sealed class Tile
+public sealed partial class Tile
 {
- public Cell Cell; public string Kind{get;set;}="floor"; public double Hp=100; public double Progress=1;
+ public string Kind{get;set;}="floor";
  public int Cost; public int Elevation;
- public int? Rotation; public double Rate; public bool Intact=true;
+ public int? Rotation; public double Rate;
 }
-public readonly record struct Point(double X,double Z);
 public sealed record Order(Point Target,bool Attack=false);
-public readonly record struct Amounts(double Metal,double Energy);
-public class Stock
+public partial class Stock
 {
- public double Metal,Energy;
  /// <summary>
  /// Room for each resource is (cap - held)/cap, and the result is the smaller room, limited to
  /// amount; for example, metal cap 60 holding 30 gives 0.5, so Space(a,2) returns 0.5.
  /// </summary>
  public double Space(Amounts a,double amount)
  {
-  double m=a.Metal<=0 || Metal>=a.Metal ? double.PositiveInfinity : (a.Metal-Metal)/a.Metal;
-  double e=a.Energy<=0 || Energy>=a.Energy ? double.PositiveInfinity : (a.Energy-Energy)/a.Energy;
+  double m=a.M<=0 || M>=a.M ? double.PositiveInfinity : (a.M-M)/a.M;
+  double e=a.E<=0 || E>=a.E ? double.PositiveInfinity : (a.E-E)/a.E;
   return Math.Min(amount,double.IsInfinity(Math.Min(m,e)) ? amount : Math.Min(m,e));
  }
  public bool Draw(Amounts a,double amount)
  {
   // Both resources are checked before either is subtracted, so a failed draw changes nothing; the
   // 1e-7 slack lets rounding shortfalls pass.
-  if(Metal < a.Metal*amount-1e-7||Energy < a.Energy*amount-1e-7)return false;
-  Metal-=a.Metal*amount;Energy-=a.Energy*amount;
+  if(M < a.M*amount-1e-7||E < a.E*amount-1e-7)return false;
+  M-=a.M*amount;E-=a.E*amount;
   return true;
  }
 }

@@ -162,9 +162,9 @@ public readonly record struct Amounts(double M, double E);
 /// <summary>
 /// A class, so every holder of one Stock sees the same changes, unlike the immutable Amounts value.
 /// </summary>
-public class Stock { public double M, E; }
+public partial class Stock { public double M, E; }
 
-public sealed class Tile
+public sealed partial class Tile
 {
     public int Id;
     public Cell Cell;
