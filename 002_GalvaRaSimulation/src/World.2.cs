@@ -1,8 +1,8 @@
 /*
- * Holds the simulation's data: grid tiles, buildings and units that both keep metal and energy
- * through the shared Stock base, and orders, networks, shots and rates. Stock scales per-unit
- * amounts by a count; Building derives its capacity, export and efficiency from its type, tier and
- * tiles.
+ * Holds the simulation's data: the rest of Tile and Stock (World.cs holds their other members),
+ * buildings and units that both keep metal and energy through the shared Stock base, and orders,
+ * networks, shots and rates. Stock scales per-unit amounts by a count; Building derives its
+ * capacity, export and efficiency from its type, tier and tiles.
  */
 using System.Text.Json;
 
