@@ -129,6 +129,8 @@ public class GameTests
             $"click {InPlan(9, 0, 0)}", $"click {InPlan(9, 2, 0)}", "press Commit", "screen",
             "press Habitat", $"click {InPlan(9, 1, 1)}",
             () => Assert.True(game.Plan!.Pattern != null && game.Plan.Cells.Count == 2),
+            $"move {InPlan(9, 4, 4)}", () => Assert.Equal(4, game.Plan!.Hover?.X),
+            "move 1000 20", () => Assert.Null(game.Plan!.Hover),
             $"click {InPlan(9, 2, 5)}", "press Commit");
         Assert.Contains("Use one connected shape", screen);
         Assert.Contains("button disabled: Commit", screen);
