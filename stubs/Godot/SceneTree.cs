@@ -52,8 +52,8 @@ public static class SceneTree
         // its own coordinates; the control the pointer leaves gets MouseExited.
         void Mouse(Vector2 at, Func<Vector2, InputEvent> make)
         {
-            var target = Tree(root, true).OfType<Control>().LastOrDefault(c => c.MouseFilter == Control.MouseFilterEnum.Stop
-                && at.X >= Global(c).X && at.Y >= Global(c).Y && at.X < Global(c).X + c.Size.X && at.Y < Global(c).Y + c.Size.Y);
+            var target = Tree(root, true).OfType<Control>().LastOrDefault(c => c.MouseFilter == Control.MouseFilterEnum.Stop && Under(c));
+            bool Under(Control c) { var p = at - Global(c); return p.X >= 0 && p.Y >= 0 && p.X < c.Size.X && p.Y < c.Size.Y; }
             if (target != hovered) { hovered?.ExitMouse(); hovered = target; }
             target?._GuiInput(make(at - Global(target)));
         }
