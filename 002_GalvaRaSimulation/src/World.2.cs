@@ -23,8 +23,8 @@ public partial class Stock
  /// </summary>
  public double Space(Amounts a,double amount)
  {
-  double m=a.M<=0 || M>=a.M ? double.PositiveInfinity : (a.M-M)/a.M;
-  double e=a.E<=0 || E>=a.E ? double.PositiveInfinity : (a.E-E)/a.E;
+  double m=a.M<=0 ? double.PositiveInfinity : M>=a.M ? 0 : (a.M-M)/a.M;
+  double e=a.E<=0 ? double.PositiveInfinity : E>=a.E ? 0 : (a.E-E)/a.E;
   return Math.Min(amount,double.IsInfinity(Math.Min(m,e)) ? amount : Math.Min(m,e));
  }
  public bool Draw(Amounts a,double amount)

@@ -189,6 +189,7 @@ public class WorldTests
     {
         var s = new Stock { M = 30 };
         Assert.Equal(.5, s.Space(new(60, 0), 2));
+        Assert.Equal(0, new Stock { M = 60 }.Space(new(60, 0), 2));
         Assert.False(s.Draw(new(10, 1), 2));
         Assert.Equal(30, s.M);
         Assert.True(s.Draw(new(10, 0), 2));
