@@ -37,6 +37,10 @@ public readonly record struct Area(int X, int Y, int Width, int Height)
 {
     public Cell Origin => new(X, Y);
 
+    /// <summary>
+    /// c is relative to the area's origin, as the planner's local cells are, so Area(20,20,3,3)
+    /// contains (2,2) and not (21,21).
+    /// </summary>
     public bool Contains(Cell c) => c.X >= 0 && c.Y >= 0 && c.X < Width && c.Y < Height;
 
     public static Area Drag(Cell a, Cell b)
