@@ -1,184 +1,358 @@
 /*
- * Defines the grid value types, the building recipe catalogue and the shape matching that turns a
- * set of drawn cells into a recognised building. Recognise normalises the drawn cells by shifting
- * them to a zero origin and sorting them. It then compares them with each recipe in all four
- * quarter turns and returns the first hit with its core cell. Area.Drag limits a drag to the map,
- * Connected walks the cells over the four Directions, and Tile and Stock hold mutable state.
+ * Holds the whole simulation state and advances it one step at a time. Tick clamps the step,
+ * rebuilds the supply networks if the topology changed, and runs Economy for generation,
+ * extraction and training. It then runs Work for builders and Combat for other units, rebuilds
+ * networks again, and spreads each network's stock over its buildings. Any change to buildings,
+ * wires or tile intactness only sets _topologyDirty. EnsureNetworks recomputes Networks lazily,
+ * and each Building.Network is an index into that list.
  */
-using System.Diagnostics.CodeAnalysis;
-
 namespace GalvaRa.Simulation;
 
-public readonly record struct Cell(int X, int Y)
+public sealed class World
 {
-    public static Cell operator +(Cell a, Cell b) => new(a.X + b.X, a.Y + b.Y);
-
-    public static Cell operator -(Cell a, Cell b) => new(a.X - b.X, a.Y - b.Y);
+    public const int Width = 44, Height = 30;
+    public const double Step = 0.05;
+    public List<Building> Buildings { get; } = [];
+    public List<Tile> Wires { get; } = [];
+    public List<Unit> Units { get; } = [];
+    public List<Cell> Patches { get; } = [];
+    public List<Network> Networks { get; } = [];
+    public List<Shot> Shots { get; } = [];
+    /// <summary>
+    /// Replaced with a fresh instance at the start of every Tick, so it holds only the per-second
+    /// flows accumulated during the latest step.
+    /// </summary>
+    public Rates Rates { get; private set; } = new();
+    public double Time { get; private set; }
+    public int TopologyBuilds { get; private set; }
+    private int _nextId = 1;
+    /// <summary>
+    /// Starts true so the first EnsureNetworks call always builds the network list.
+    /// </summary>
+    private bool _topologyDirty = true;
 
     /// <summary>
-    /// The midpoint of the unit square, so Cell(2,3) gives Point(2.5,3.5) and Point.Floor maps it
-    /// back to Cell(2,3).
+    /// Sets up the opening map: metal patches, five finished buildings with starting stock in two
+    /// of them, a finished conduit run and one stocked builder. Networks are built before
+    /// returning, so they exist before the first Tick.
     /// </summary>
-    public Point Centre => new(X + 0.5, Y + 0.5);
-}
-
-public readonly record struct Point(double X, double Y)
-{
-    public double Distance(Point p) => Math.Sqrt((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y));
-
-    /// <summary>
-    /// Math.Floor rounds down before the cast, so Point(-0.5, 1.2) lands in Cell(-1, 1) rather than
-    /// a truncated Cell(0, 1).
-    /// </summary>
-    public Cell Floor => new((int)Math.Floor(X), (int)Math.Floor(Y));
-}
-
-public readonly record struct Area(int X, int Y, int Width, int Height)
-{
-    public Cell Origin => new(X, Y);
-
-    /// <summary>
-    /// c is relative to the area's origin, as the planner's local cells are, so Area(20,20,3,3)
-    /// contains (2,2) and not (21,21).
-    /// </summary>
-    public bool Contains(Cell c) => c.X >= 0 && c.Y >= 0 && c.X < Width && c.Y < Height;
-
-    public static Area Drag(Cell a, Cell b)
+    public static World Create()
     {
-        // One-tile commands stay one tile long; stretched ducts stop at the 9x9 build limit.
-        int nx = Math.Clamp(a.X + Math.Clamp(b.X - a.X, -8, 8), 0, 43);
-        int ny = Math.Clamp(a.Y + Math.Clamp(b.Y - a.Y, -8, 8), 0, 29);
-        // The end point is first kept within 8 tiles of a on each axis, then clamped to columns 0
-        // to 43 and rows 0 to 29, so a=(40,5) and b=(50,5) give nx=43 and Area(40,5,4,1); the
-        // start a itself is never clamped.
-        return new Area(Math.Min(a.X, nx), Math.Min(a.Y, ny), Math.Abs(nx - a.X) + 1, Math.Abs(ny - a.Y) + 1);
-    }
-}
-
-public sealed record Recipe(string Type, string Name, int Tier, string[] Rows, string Description)
-{
-    public List<Cell> Cells => Patterns.FromRows(Rows);
-}
-
-public sealed record Recognition(string Type, string Name, int Tier, Cell Core, string Description);
-
-public static class Patterns
-{
-    /// <summary>
-    /// Recognise returns the first recipe whose shape matches in some rotation, so a later recipe
-    /// with the same shape as an earlier one could never be returned.
-    /// </summary>
-    public static readonly Recipe[] Recipes =
-    {
-        new("housing", "Habitat", 1, new[] { "##", "##" }, "+8 population; no operating power."),
-        new("housing", "Habitat wings", 2, new[] { ".##.", "####", ".##." }, "+18 population."),
-        new("generator", "Generator", 1, new[] { "###" }, "+12 energy/sec; central core essential."),
-        new("generator", "Reactor", 2, new[] { "###", "###" }, "+28 energy/sec."),
-        new("extractor", "Extractor", 1, new[] { "#.", "##" }, "+5 metal/sec, needs 6 energy/sec; core on metal."),
-        new("extractor", "Deep extractor", 2, new[] { "#..", "##.", "###" }, "+11 metal/sec, needs 12 energy/sec; core on metal."),
-        new("barracks", "Barracks", 1, new[] { ".#.", "###", ".#." }, "Trains pulse infantry and siege drones; 2 energy/sec."),
-        new("barracks", "Garrison", 2, new[] { "..#..", "#####", "..#.." }, "Double training speed; 4 energy/sec."),
-        new("storage", "Storehouse", 1, new[] { "###", "#.#", "###" }, "Stores 500 metal / 800 energy; exports 20M/40E per sec."),
-        new("storage", "Vault", 2, new[] { "####", "#..#", "#..#", "####" }, "Stores 1,000 metal / 1,600 energy."),
-        new("hub", "Command", 1, new[] { "###", "###", "###" }, "Trains constructors; +3 energy/sec, +6 population."),
-    };
-
-    public static readonly Cell[] Directions = { new(1, 0), new(-1, 0), new(0, 1), new(0, -1) };
-
-    /// <summary>
-    /// Each '#' becomes Cell(column, row) and every other character is ignored, so "#." over "##"
-    /// gives (0,0), (0,1), (1,1).
-    /// </summary>
-    public static List<Cell> FromRows(params string[] rows) =>
-        rows.SelectMany((r, y) => r.Select((c, x) => (c, x, y)).Where(t => t.c == '#').Select(t => new Cell(t.x, t.y))).ToList();
-
-    public static List<Cell> Normalise(IEnumerable<Cell> source)
-    {
-        var cells = source.Distinct().ToList();
-        if (cells.Count == 0) return new();
-        var min = new Cell(cells.Min(c => c.X), cells.Min(c => c.Y));
-        // Subtracting the separate minimum X and Y puts the shape against the origin, and the
-        // row-major sort lets equal sets compare equal with SequenceEqual; {(5,7),(6,7),(6,8)}
-        // becomes (0,0),(1,0),(1,1).
-        return cells.Select(c => c - min).OrderBy(c => c.Y).ThenBy(c => c.X).ToList();
+        World w = new();
+        w.Patches.AddRange([new(6, 8), new(24, 7), new(34, 21), new(9, 23), new(37, 5)]);
+        Building hub = w.AddBuilding(new(3, 3), Patterns.FromRows("###", "###", "###"), true);
+        hub.M = 400; hub.E = 650;
+        w.AddBuilding(new(9, 3), Patterns.FromRows("###"), true);
+        w.AddBuilding(new(6, 8), Patterns.FromRows("#.", "##"), true);
+        w.AddBuilding(new(3, 10), Patterns.FromRows("##", "##"), true);
+        Building gen = w.AddBuilding(new(11, 7), Patterns.FromRows("###", "#.#", "###"), true);
+        gen.M = 300; gen.E = 400;
+        foreach (Cell c in new[]{new Cell(6,4), new Cell(7,4), new Cell(8,4), new Cell(9,4), new Cell(7,5), new Cell(7,6), new Cell(7,7), new Cell(7,8), new Cell(7,9), new Cell(7,10), new Cell(6,10), new Cell(5,10), new Cell(8,7), new Cell(9,7), new Cell(10,7)}) w.AddWire(c, true);
+        Unit u = w.AddUnit("builder", new(8, 12)); u.M = 100; u.E = 180; w.EnsureNetworks();
+        return w;
     }
 
     /// <summary>
-    /// (x,y) becomes (-y,x), a quarter turn, and the result is normalised again.
+    /// A building tile wins over a wire on the same cell, and its owner is found by a second
+    /// search. Otherwise the result is the wire there, or two nulls; both searches are linear over
+    /// every tile.
     /// </summary>
-    public static List<Cell> Rotate(IEnumerable<Cell> cells) => Normalise(cells.Select(c => new Cell(-c.Y, c.X)));
-
+    public (Building? Building, Tile? Tile) Hit(Cell p) => Buildings.SelectMany(b => b.Tiles).FirstOrDefault(t => t.Cell == p) is { } t ? (Buildings.First(b => b.Tiles.Contains(t)), t) : (null, Wires.FirstOrDefault(t => t.Cell == p));
     /// <summary>
-    /// Breadth-first walk from the first cell that removes cells from left as they are reached;
-    /// true only if every cell was reached, and false for an empty collection.
+    /// True outside the map or on any occupied cell, except cells of the building passed as except,
+    /// so a reshaped building may reuse its own cells; a wire still blocks even when except is set.
     /// </summary>
-    public static bool Connected(IReadOnlyCollection<Cell> cells)
+    public bool Blocked(Cell p, Building? except = null) { var h = Hit(p); return p.X < 0 || p.Y < 0 || p.X >= Width || p.Y >= Height || (h.Tile is not null && (h.Building is null || h.Building != except)); }
+    public string Validate(Cell origin, IReadOnlyCollection<Cell> cells, Building? except = null)
     {
-        if (cells.Count == 0) return false;
-        var left = cells.ToHashSet();
-        var queue = new Queue<Cell>();
-        var first = cells.First();
-        queue.Enqueue(first);
-        left.Remove(first);
-        while (queue.TryDequeue(out var c))
-            foreach (var d in Directions)
-                if (left.Remove(c + d)) queue.Enqueue(c + d);
-        return left.Count == 0;
+        int n = cells.Count;
+        // An empty result means valid; shapes must have 1 to 81 distinct cells that
+        // Patterns.Connected accepts.
+        if (n < 1 || n > 81 || cells.Distinct().Count() != cells.Count || !Patterns.Connected(cells)) return "Use one connected shape (1–81 tiles).";
+        return cells.Any(c => Blocked(origin + c, except)) ? "Blueprint overlaps another structure/conduit or map edge." : "";
+    }
+    public string ValidatePattern(Area area, IReadOnlyCollection<Cell> pattern, Cell offset, Building? existing = null)
+    {
+        var cells = pattern.Select(c => c + offset).ToList();
+        // Cells are shifted by offset and must lie inside the area before the usual overlap check
+        // against the area's origin.
+        return cells.Any(c => !area.Contains(c)) ? "Pattern extends outside the selected area." : Validate(area.Origin, cells, existing);
+    }
+
+    public Building AddBuilding(Cell origin, List<Cell> cells, bool complete = false)
+    {
+        var r = Patterns.Recognise(cells);
+        // Unfinished buildings start with zero-hp, zero-progress tiles and Converting set, which
+        // puts them in the builders' job list; the id counter is shared with wires and units.
+        var b = new Building { Id = _nextId++, Origin = origin, Core = origin + r.Core, Type = r.Type, Name = r.Name, Tier = r.Tier, Converting = !complete,
+            Tiles = cells.Select(c => new Tile { Cell = origin + c, Hp = complete ? 100 : 0, Progress = complete ? 1 : 0 }).ToList() };
+        Buildings.Add(b); _topologyDirty = true; return b;
+    }
+
+    // A pattern change on constructed geometry. Removed tiles refund part of their
+    // metal; tiles that survive keep their work.
+    public (Building? Building, string Message) CommitBlueprint(Cell origin, List<Cell> cells, Building? existing = null)
+    {
+        var message = Validate(origin, cells, existing);
+        if (message.Length > 0) return (null, message);
+        if (existing is null) return (AddBuilding(origin, cells), "");
+        var wanted = cells.Select(c => origin + c).ToHashSet();
+        // Refund per removed tile is Progress × 12 × 0.4, scaled by Hp/100 once finished; e.g. a
+        // finished tile at 50 hp returns 4.8 × 0.5 = 2.4 metal, and a half-built tile also returns
+        // 2.4.
+        var refund = existing.Tiles.Where(t => !wanted.Contains(t.Cell)).Sum(t => t.Progress * 12 * .4 * (t.Progress >= 1 ? t.Hp / 100 : 1));
+        // Surviving tiles are the same objects matched by absolute cell, so their progress and hp
+        // carry over; new cells start empty.
+        var tiles = cells.Select(c => existing.Tiles.Find(t => t.Cell == origin + c) ?? new Tile { Cell = origin + c }).ToList();
+        var r = Patterns.Recognise(cells);
+        existing.Tiles = tiles; existing.Origin = origin; existing.Core = origin + r.Core; existing.Type = r.Type; existing.Name = r.Name; existing.Tier = r.Tier;
+        existing.Converting = true; existing.Repair = true; existing.Queue.Clear(); existing.Production = 0;
+        // The refund and the existing energy are clipped to the capacity of the new shape, so
+        // overflow is lost.
+        existing.M = Math.Min(existing.Capacity.M, existing.M + refund); existing.E = Math.Min(existing.Capacity.E, existing.E);
+        _topologyDirty = true;
+        return (existing, "");
     }
 
     /// <summary>
-    /// The returned Core is relative to the minimum X and Y of the drawn cells, not a map position,
-    /// and only rotations are tried, never mirror images.
+    /// Returns null when the cell is blocked; a finished conduit has 65 hp against 100 for building
+    /// tiles.
     /// </summary>
-    public static Recognition Recognise(IEnumerable<Cell> source)
+    public Tile? AddWire(Cell p, bool complete = false) { if (Blocked(p)) return null; var t = new Tile { Id = _nextId++, Cell = p, Wire = true, Hp = complete ? 65 : 0, Progress = complete ? 1 : 0 }; Wires.Add(t); _topologyDirty = true; return t; }
+    public void CutWire(Cell p) { if (Wires.RemoveAll(t => t.Cell == p) > 0) _topologyDirty = true; }
+    /// <summary>
+    /// Units are not network nodes, so adding one leaves the topology flag alone.
+    /// </summary>
+    public Unit AddUnit(string type, Point p, bool enemy = false) { var u = new Unit { Id = _nextId++, Type = type, Position = p, Enemy = enemy }; u.Hp = u.MaxHp; Units.Add(u); return u; }
+    public void Damage(Cell p, double amount = 45)
     {
-        var shape = Normalise(source);
-        foreach (var r in Recipes)
+        var h = Hit(p); if (h.Tile is null) return;
+        bool intact = h.Tile.Intact; h.Tile.Hp = Math.Max(0, h.Tile.Hp - amount);
+        // An unfinished tile's progress follows its hp fraction, so damage also undoes
+        // construction work.
+        if (h.Tile.Progress < 1) h.Tile.Progress = h.Tile.Hp / (h.Tile.Wire ? 65 : 100);
+        if (intact != h.Tile.Intact) _topologyDirty = true;
+        // A building is deleted only when every tile is at 0 hp and it is not under construction;
+        // damaged wires are never removed here.
+        if (h.Building is not null && !h.Building.Converting && h.Building.Tiles.All(t => t.Hp <= 0)) { Buildings.Remove(h.Building); _topologyDirty = true; }
+    }
+    public void RepairBuilding(int id) { var b = Buildings.Find(x => x.Id == id); if (b is not null) b.Repair = true; }
+    /// <summary>
+    /// Union-find over nodes: each building with an intact tile is one node covering all its intact
+    /// tiles, and each intact wire is its own node. Joining right and down neighbours of every
+    /// occupied cell covers all four directions. Buildings without intact tiles keep Network -1.
+    /// </summary>
+    public void EnsureNetworks()
+    {
+        if (!_topologyDirty) return; _topologyDirty = false; TopologyBuilds++;
+        Networks.Clear(); foreach (var b in Buildings) b.Network = -1;
+        var nodes = Buildings.Where(b => b.Tiles.Any(t => t.Intact)).Select<Building, (Building?, Tile?)>(b => (b, null)).Concat(Wires.Where(t => t.Intact).Select<Tile, (Building?, Tile?)>(t => (null, t))).ToList();
+        // F finds a root with path halving.
+        var parent = Enumerable.Range(0, nodes.Count).ToArray(); int F(int i) { while (parent[i] != i) i = parent[i] = parent[parent[i]]; return i; }
+        var at = new Dictionary<Cell, int>();
+        for (int i = 0; i < nodes.Count; i++) foreach (var t in (nodes[i].Item1?.Tiles.Where(t => t.Intact) ?? [nodes[i].Item2!])) at[t.Cell] = i;
+        foreach (var (c, i) in at) foreach (var d in new Cell[] { new(1, 0), new(0, 1) }) if (at.TryGetValue(c + d, out var j)) parent[F(i)] = F(j);
+        var groups = new Dictionary<int, Network>();
+        for (int i = 0; i < nodes.Count; i++) { int r = F(i); if (!groups.TryGetValue(r, out var n)) Networks.Add(groups[r] = n = new()); if (nodes[i].Item1 is { } b) n.Buildings.Add(b); else n.Wires.Add(nodes[i].Item2!); }
+        for (int i = 0; i < Networks.Count; i++) { foreach (var b in Networks[i].Buildings) b.Network = i; foreach (var t in Networks[i].Wires) t.Network = i; }
+    }
+    /// <summary>
+    /// Falls back to a list of just b when it belongs to no network.
+    /// </summary>
+    public List<Building> Stores(Building b) { EnsureNetworks(); return b.Network >= 0 && b.Network < Networks.Count ? Networks[b.Network].Buildings : [b]; }
+    public static Amounts Total(IEnumerable<Stock> bs) => new(bs.Sum(b => b.M), bs.Sum(b => b.E));
+    /// <summary>
+    /// Drains stock greedily in list order and stops once the remainder is below 1e-8; it silently
+    /// takes less when stock runs short.
+    /// </summary>
+    static void Take(IEnumerable<Stock> bs, bool metal, double n) { foreach (var b in bs) { var a = Math.Min(metal ? b.M : b.E, n); if (metal) b.M -= a; else b.E -= a; n -= a; if (n < 1e-8) break; } }
+    /// <summary>
+    /// All-or-nothing: nothing is taken unless both totals cover the request within 1e-8.
+    /// </summary>
+    public static bool Spend(IEnumerable<Stock> source, double m, double e) { var bs = source.ToList(); var t = Total(bs); if (t.M + 1e-8 < m || t.E + 1e-8 < e) return false; Take(bs, true, m); Take(bs, false, e); return true; }
+    /// <summary>
+    /// Fills each building up to capacity in order, and whatever exceeds the total headroom is
+    /// discarded; callers list the producer first.
+    /// </summary>
+    static void Deposit(IEnumerable<Building> bs, bool metal, double n) { foreach (var b in bs) { double c = metal ? b.Capacity.M : b.Capacity.E; var a = Math.Max(0, Math.Min(c - (metal ? b.M : b.E), n)); if (metal) b.M += a; else b.E += a; n -= a; if (n <= 0) break; } }
+    /// <summary>
+    /// Returns used slots, with siege counting 2, and the cap: hub 6, housing 8 or 18 at tier 2,
+    /// each times efficiency. A hub at 1 plus a tier-2 housing at 0.5 gives 6 + 9 = 15.
+    /// </summary>
+    public (int, double) Population => (Units.Where(u => !u.Enemy && u.Hp > 0).Sum(u => u.Type == "siege" ? 2 : 1), Buildings.Sum(b => (b.Type == "hub" ? 6 : b.Type == "housing" ? b.Tier == 2 ? 18 : 8 : 0) * b.Efficiency));
+    /// <summary>
+    /// Builders only train at hubs and pulse or siege only at barracks; each queue holds at most 8.
+    /// </summary>
+    public bool Enqueue(int id, string type) { var b = Buildings.Find(x => x.Id == id); if (b is null || b.Queue.Count >= 8 || type is not ("builder" or "pulse" or "siege") || (type == "builder" ? b.Type != "hub" : b.Type != "barracks")) return false; b.Queue.Enqueue(type); return true; }
+    /// <summary>
+    /// Inclusive rectangle whose two corners may be given in any order.
+    /// </summary>
+    public List<int> BoxUnits(Point a, Point b) => Units.Where(u => !u.Enemy && u.Hp > 0 && u.Position.X >= Math.Min(a.X, b.X) && u.Position.X <= Math.Max(a.X, b.X) && u.Position.Y >= Math.Min(a.Y, b.Y) && u.Position.Y <= Math.Max(a.Y, b.Y)).Select(u => u.Id).ToList();
+    public void IssueOrders(IEnumerable<int> ids, Point target, bool attack)
+    {
+        var set = ids.ToHashSet(); var us = Units.Where(u => set.Contains(u.Id) && !u.Enemy && u.Hp > 0).ToList(); if (us.Count == 0) return;
+        // Square-ish grid: 5 units give 3 columns and 2 rows.
+        int c = (int)Math.Ceiling(Math.Sqrt(us.Count)), r = (int)Math.Ceiling((double)us.Count / c);
+        // Grid spacing is 0.9, centred on the target and clamped inside the map. For 5 units at
+        // (10,10), x0 = 10 − 0.9 = 9.1 and y0 = 10 − 0.45 = 9.55.
+        double x0 = Math.Max(.3, Math.Min(43.7 - (c - 1) * .9, target.X - (c - 1) * .45)), y0 = Math.Max(.3, Math.Min(29.7 - (r - 1) * .9, target.Y - (r - 1) * .45));
+        // Non-builders under an attack order all aim at the target cell's centre; the rest get a
+        // formation slot, and any job or refill is dropped.
+        for (int i = 0; i < us.Count; i++) { var u = us[i]; u.Order = attack && u.Type != "builder" ? new(target.Floor.Centre, true) : new(new(x0 + i % c * .9, y0 + i / c * .9), false); u.Job = null; u.Refill = null; }
+    }
+    /// <summary>
+    /// Advances at most speed × dt and halts at distance stop. It returns true only when the unit
+    /// already starts within stop, so arrival is reported one call later.
+    /// </summary>
+    static bool Move(Unit u, Point p, double dt, double stop = .5) { double d = u.Position.Distance(p); if (d <= stop) return true; var m = Math.Min(d - stop, dt * (u.Type == "siege" ? 2.3 : 3.8)); u.Position = new(u.Position.X + (p.X - u.Position.X) / d * m, u.Position.Y + (p.Y - u.Position.Y) / d * m); return false; }
+    static bool Nearby(Building b, Unit u) => b.Tiles.Min(t => u.Position.Distance(t.Cell.Centre)) < 2.8;
+    Amounts Load(Unit u, Building b, double dt)
+    {
+        // The transfer is the smallest of the unit's headroom to 100 metal and 180 energy, the
+        // network total, and the unit's draw rate. It is also capped by the building's export rate
+        // and both per-tick budgets. The method returns the network total before the draw, not the
+        // amount moved.
+        var bs = Stores(b); var t = Total(bs); var e = b.Export; double m = Math.Max(0, new[] { 100 - u.M, t.M, u.DrawRate.M * dt, e.M * dt, b.RemainingM, u.RemainingM }.Min()), en = Math.Max(0, new[] { 180 - u.E, t.E, u.DrawRate.E * dt, e.E * dt, b.RemainingE, u.RemainingE }.Min());
+        Take(bs, true, m); Take(bs, false, en); u.M += m; u.E += en; b.RemainingM -= m; b.RemainingE -= en; u.RemainingM -= m; u.RemainingE -= en; u.LoadingM += m / dt; u.LoadingE += en / dt; return t;
+    }
+    void Refill(Unit u, double dt)
+    {
+        if (u.Refill is null)
         {
-            var rotated = r.Cells;
-            // The drawn shape may be moved and rotated. The core is the recipe cell nearest the
-            // recipe's centre (the top-left corner for extractors) and turns with the shape.
-            var centre = new Point((r.Rows[0].Length - 1) / 2.0, (r.Rows.Length - 1) / 2.0);
-            // OrderBy is stable, so ties go to the earliest cell in row-major order: Habitat's
-            // cells are all about 0.707 from (0.5,0.5), giving (0,0), and Storehouse's empty
-            // middle leaves (1,0).
-            var core = r.Type == "extractor" ? new Cell(0, 0) : rotated.OrderBy(c => new Point(c.X, c.Y).Distance(centre)).First();
-            for (int turn = 0; turn < 4; turn++)
-            {
-                if (Normalise(rotated).SequenceEqual(shape)) return new(r.Type, r.Name, r.Tier, core, r.Description);
-                var next = rotated.Select(c => new Cell(-c.Y, c.X)).ToList();
-                var off = new Cell(next.Min(c => c.X), next.Min(c => c.Y));
-                // The core turns like the cells and moves by the same offset that normalising
-                // removes, so it stays on the same recipe cell; Extractor's (0,0) becomes (1,0)
-                // after one turn.
-                core = new Cell(-core.Y, core.X) - off;
-                rotated = Normalise(next);
-            }
+            // Picks the nearest powered building whose network could give something the unit is
+            // short of, requiring each resource to be present on one side or the other.
+            u.Refill = Buildings.Where(b => b.Efficiency > 0).Where(b => { var t = Total(Stores(b)); return (u.M >= 1 || t.M >= 1) && (u.E >= 1 || t.E >= 1) && (u.M < 95 && t.M > 1 || u.E < 170 && t.E > 1); }).OrderBy(b => u.Position.Distance(b.Origin.Centre)).FirstOrDefault()?.Id;
+            if (u.Refill is null) { u.Status = "Waiting for supplies"; return; }
         }
-        // An empty drawing also ends here with Core (0,0); otherwise Core is the leftmost cell of
-        // the top row.
-        return new("unknown", "Unassigned structure", 1, shape.FirstOrDefault(), "No recipe matched; no building function.");
+        // The chosen id persists across ticks and is dropped if that building vanishes or loses
+        // power.
+        var b = Buildings.Find(b => b.Id == u.Refill); if (b is null || b.Efficiency <= 0) { u.Refill = null; return; } u.Status = "Refill → return";
+        if (!Nearby(b, u)) { Move(u, new(b.Origin.X + 1, b.Origin.Y + 1), dt, 1); return; }
+        var drawn = Load(u, b, dt); u.Status = "Loading supplies";
+        // Because Load returns network totals, blocked means the network has run dry of a resource
+        // the unit still lacks.
+        bool full = u.M >= 99.999999 && u.E >= 179.999999, blocked = drawn.M <= 0.000001 && u.M < 99.999999 || drawn.E <= 0.000001 && u.E < 179.999999;
+        if (full || blocked) { u.Refill = null; u.Status = full ? "Loaded → returning" : "Partial load → retry"; }
     }
-}
-
-public readonly record struct Amounts(double M, double E);
-
-/// <summary>
-/// A class, so every holder of one Stock sees the same changes, unlike the immutable Amounts value.
-/// </summary>
-public partial class Stock { public double M, E; }
-
-public sealed partial class Tile
-{
-    public int Id;
-    public Cell Cell;
-    public double Hp;
-    public double Progress;
+    void Work(Unit u, double dt)
+    {
+        // An explicit order outranks an ongoing refill, which outranks building work.
+        if (u.Order is { } o) { u.Status = "Moving"; if (Move(u, o.Target, dt)) u.Order = null; return; }
+        if (u.Refill is not null) { Refill(u, dt); return; }
+        var jobs = Buildings.Where(b => b.Converting || b.Repair).Select(b => (Id: b.Id, B: b, T: (Tile?)null, P: b.Origin.Centre)).Concat(Wires.Where(t => t.Progress < 1 || t.Hp < 65 && t.Repair).Select(t => (Id: t.Id, B: (Building?)null, T: (Tile?)t, P: t.Cell.Centre))).ToList();
+        // The current job is kept while it is still listed, otherwise the nearest is taken; Id 0
+        // is the default tuple, meaning no job.
+        var job = jobs.Find(j => j.Id == u.Job); if (job.Id == 0) job = jobs.OrderBy(j => u.Position.Distance(j.P)).FirstOrDefault(); u.Job = job.Id == 0 ? null : job.Id;
+        if (job.Id == 0) { u.Status = "Ready"; if (u.M < 90 || u.E < 160) Refill(u, dt); return; }
+        var tile = job.B?.Tiles.Find(t => t.Progress < 1 || t.Hp < 100) ?? job.T;
+        // No unfinished or damaged tile remains, so the building job is finished and both flags
+        // are cleared.
+        if (tile is null) { if (job.B is not null) { job.B.Converting = false; job.B.Repair = false; } u.Job = null; return; }
+        u.Status = "Constructing";
+        if (u.Position.Distance(tile.Cell.Centre) > 2.5) { Move(u, tile.Cell.Centre, dt, 2); return; }
+        int max = tile.Wire ? 65 : 100;
+        // Construction advances progress by dt/2, two seconds per tile; repair restores 35% of max
+        // hp per second.
+        double work = tile.Progress < 1 ? Math.Min(dt / 2, 1 - tile.Progress) : Math.Min(dt * .35, (max - tile.Hp) / max);
+        if (job.B is null) EnsureNetworks();
+        // A wire job draws from the network touching the wire through an adjacent intact building
+        // tile or wire; networks are refreshed first so that lookup is current.
+        var stores = job.B is null ? (Networks.Find(n => n.Buildings.Any(b => b.Tiles.Any(t => t.Intact && Adjacent(t.Cell, tile.Cell))) || n.Wires.Any(t => Adjacent(t.Cell, tile.Cell)))?.Buildings ?? []) : Stores(job.B);
+        // Storage buildings are preferred as the draw point.
+        var source = stores.Where(b => b.Efficiency > 0).OrderByDescending(b => b.Type == "storage").FirstOrDefault();
+        if (source is not null) { Load(u, source, dt); u.Status = "Constructing · grid draw"; }
+        // A full tile costs 12 metal and 20 energy, and wires cost a fifth of that. A 0.05 step of
+        // construction needs 0.3 metal and 0.5 energy.
+        double needM = work * 12 * (tile.Wire ? .2 : 1), needE = work * 20 * (tile.Wire ? .2 : 1);
+        // Work shrinks to what the unit carries; under 1% the builder goes to refill instead.
+        double scale = Math.Min(1, Math.Min(needM > 0 ? u.M / needM : 1, needE > 0 ? u.E / needE : 1));
+        if (scale < .01) { Refill(u, dt); return; }
+        Spend([u], needM * scale, needE * scale); Rates.MetalDemand += needM * scale / dt; Rates.EnergyDemand += needE * scale / dt;
+        bool intact = tile.Intact;
+        if (tile.Progress < 1) { tile.Progress = Math.Min(1, tile.Progress + work * scale); tile.Hp = Math.Min(max, tile.Progress * max); if (tile.Progress > .999999) { tile.Progress = 1; tile.Hp = max; } }
+        else tile.Hp = Math.Min(max, tile.Hp + work * scale * max);
+        if (intact != tile.Intact) _topologyDirty = true;
+    }
+    static bool Adjacent(Cell a, Cell b) => Math.Abs(a.X - b.X) + Math.Abs(a.Y - b.Y) == 1;
     /// <summary>
-    /// Progress 0.5 with full Hp is not intact.
+    /// Runs two passes: all generation first, so energy made this step is available to extractors,
+    /// barracks and training in the second pass.
     /// </summary>
-    public bool Intact => Hp > 0 && Progress >= 1;
-    public bool Wire;
-    public bool Repair;
-    public int Network = -1;
+    void Economy(double dt)
+    {
+        foreach (var b in Buildings)
+        {
+            b.Active = 0; double e = b.Efficiency; b.Status = b.Converting ? "Construction / offline" : e <= 0 ? "Core disabled" : "Idle"; if (e <= 0) continue;
+            // Hubs yield 3 energy per second and generators 12, or 28 at tier 2, times efficiency,
+            // deposited into the producer before its network.
+            if (b.Type is "generator" or "hub") { double rate = (b.Type == "hub" ? 3 : b.Tier == 2 ? 28 : 12) * e; Deposit(new[] { b }.Concat(Stores(b).Where(v => v != b)), false, rate * dt); Rates.Energy += rate; b.Active = e; b.Status = "Generating"; }
+        }
+        foreach (var b in Buildings.ToArray())
+        {
+            double e = b.Efficiency; if (e <= 0) continue; var stores = Stores(b);
+            if (b.Type == "extractor")
+            {
+                if (!Patches.Contains(b.Core)) { b.Status = "Core needs a metal patch"; continue; }
+                // Energy use and metal output share one scale. A tier-1 extractor at full
+                // efficiency needs 0.3 energy per 0.05 step, so a network holding 0.15 halves
+                // both.
+                double energy = (b.Tier == 2 ? 12 : 6) * e, scale = Math.Min(1, Total(stores).E / (energy * dt)); Spend(stores, 0, energy * dt * scale);
+                double metal = (b.Tier == 2 ? 11 : 5) * e * scale; Deposit(new[] { b }.Concat(stores.Where(v => v != b)), true, metal * dt); Rates.Metal += metal; Rates.EnergyDemand += energy * scale; b.Active = e * scale; b.Status = scale < .98 ? "Energy shortage" : "Extracting";
+            }
+            else if (b.Type == "barracks") { double energy = 2 * b.Tier * e, scale = Math.Min(1, Total(stores).E / (energy * dt)); Spend(stores, 0, energy * dt * scale); Rates.EnergyDemand += energy * scale; b.Active = e * scale; b.Status = scale < .98 ? "Energy shortage" : "Ready"; }
+            else { b.Active = e; if (b.Type is not ("hub" or "generator")) b.Status = "Online"; }
+            if (b.Queue.Count == 0 || b.Type is not ("hub" or "barracks")) continue;
+            // Training pauses before spending anything while the next unit would exceed the
+            // population cap.
+            var type = b.Queue.Peek(); var pop = Population; if (pop.Item1 + (type == "siege" ? 2 : 1) > pop.Item2) { b.Status = "Population full"; continue; }
+            // Builders cost 45/70 over 8 s, siege 65/85 over 12 s, and the rest 25/35 over 6 s.
+            // Step is the fraction earned, dt × Active × Tier / time. A tier-1 barracks at full
+            // activity adds about 0.0083 to pulse progress per 0.05 step.
+            var (m, en, t) = type == "builder" ? (45.0, 70.0, 8.0) : type == "siege" ? (65.0, 85.0, 12.0) : (25.0, 35.0, 6.0); double step = Math.Min(1 - b.Production, dt * b.Active * b.Tier / t); var avail = Total(stores); double scaleCraft = Math.Min(1, Math.Min(avail.M / (m * step > 0 ? m * step : 1), avail.E / (en * step > 0 ? en * step : 1)));
+            Spend(stores, m * step * scaleCraft, en * step * scaleCraft); b.Production += step * scaleCraft; Rates.MetalDemand += m * step * scaleCraft / dt; Rates.EnergyDemand += en * step * scaleCraft / dt; b.Status = scaleCraft < .98 ? "Production / supply shortage" : "Training";
+            // The new unit appears two rows below the building's lowest tile, clamped inside the
+            // map.
+            if (b.Production >= .999999) { AddUnit(type, new(Math.Min(43, b.Origin.X + 1), Math.Min(29, b.Tiles.Max(t => t.Cell.Y) + 2)), false); b.Queue.Dequeue(); b.Production = 0; }
+        }
+    }
+    void Combat(Unit u, double dt)
+    {
+        u.Cooldown -= dt;
+        if (u.Order is { Attack: false } o && Move(u, o.Target, dt)) u.Order = null;
+        Unit? nearest = null; Point? target = null; bool structure = false;
+        // An attack order aims at whatever tile lies on the target cell and is cleared once that
+        // tile reaches 0 hp.
+        if (u.Order is { Attack: true } ao) { var t = Hit(ao.Target.Floor).Tile; if (t is not null && t.Hp > 0) { target = ao.Target; structure = true; } else u.Order = null; }
+        // Enemies chase the nearest opponent at any distance, while player units only engage
+        // within 7.
+        if (target is null) { nearest = Units.Where(v => v.Enemy != u.Enemy && v.Hp > 0).OrderBy(v => u.Position.Distance(v.Position)).FirstOrDefault(v => u.Enemy || u.Position.Distance(v.Position) < 7); target = nearest?.Position; }
+        // With no units to fight, enemies attack the first powered building's first intact tile.
+        if (target is null && u.Enemy) { var b = Buildings.Find(b => b.Efficiency > 0); if (b is not null) { target = b.Tiles.First(t => t.Intact).Cell.Centre; structure = true; } }
+        if (target is not { } tPoint) return;
+        double range = u.Type == "siege" ? 6 : 3.5;
+        // Out of range, only enemies and units under an attack order close in; others hold
+        // position.
+        if (u.Position.Distance(tPoint) > range) { if (u.Enemy || u.Order?.Attack == true) Move(u, tPoint, dt); return; }
+        if (u.Cooldown > 0) return; int damage = u.Type == "siege" ? 36 : 12; u.Cooldown = u.Type == "siege" ? 1.5 : .7;
+        if (structure) Damage(tPoint.Floor, damage); else if (nearest is not null) nearest.Hp -= damage;
+        Shots.Add(new(u.Position, tPoint, u.Enemy, .18));
+    }
+    public void Tick(double dt = Step)
+    {
+        // dt is clamped to 0–0.1, and a non-positive step changes nothing.
+        dt = Math.Clamp(dt, 0, .1); if (dt <= 0) return; Time += dt; Rates = new(); EnsureNetworks(); Economy(dt);
+        // Per-tick export budgets that Load consumes across all units drawing from a building.
+        foreach (var b in Buildings) { b.RemainingM = b.Export.M * dt; b.RemainingE = b.Export.E * dt; }
+        foreach (var u in Units.ToArray()) { u.LoadingM = u.LoadingE = 0; u.RemainingM = u.DrawRate.M * dt; u.RemainingE = u.DrawRate.E * dt; if (u.Hp <= 0) continue; if (u.Type == "builder") Work(u, dt); else Combat(u, dt); }
+        // Builder work and combat damage can change tile intactness, so networks are rebuilt
+        // before pooling.
+        EnsureNetworks();
+        // Each network is levelled so every building holds the same fraction of its capacity, and
+        // stock above total capacity is lost. Buildings with capacities 100 and 300 sharing 100
+        // metal end at 25 and 75.
+        foreach (var n in Networks) { var t = Total(n.Buildings); var c = new Amounts(n.Buildings.Sum(b => b.Capacity.M), n.Buildings.Sum(b => b.Capacity.E)); foreach (var b in n.Buildings) { b.M = b.Capacity.M * Math.Min(1, t.M / (c.M > 0 ? c.M : 1)); b.E = b.Capacity.E * Math.Min(1, t.E / (c.E > 0 ? c.E : 1)); } }
+        // Dead units linger until here, so they are skipped during the loop but can still be
+        // targeted.
+        Units.RemoveAll(u => u.Hp <= 0); foreach (var s in Shots) s.Remaining -= dt; Shots.RemoveAll(s => s.Remaining <= 0);
+    }
 }

@@ -1,5 +1,5 @@
 /*
- * Holds the simulation's data: the rest of Tile and Stock (World.cs holds their other members),
+ * Holds the simulation's data: the rest of Tile and Stock (Patterns.cs holds their other members),
  * buildings and units that both keep metal and energy through the shared Stock base, and orders,
  * networks, shots and rates. Stock scales per-unit amounts by a count; Building derives its
  * capacity, export and efficiency from its type, tier and tiles.
