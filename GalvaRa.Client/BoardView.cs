@@ -11,13 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Control = Godot.Control;
-using InputEvent = Godot.InputEvent;
-using InputEventMouseButton = Godot.InputEventMouseButton;
-using InputEventMouseMotion = Godot.InputEventMouseMotion;
-using Font = Godot.Font;
-using Key = Godot.Key;
-using MouseButton = Godot.MouseButton;
 using GalvaRa.Simulation;
 
 namespace GalvaRa.Client;

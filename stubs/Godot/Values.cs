@@ -1,6 +1,6 @@
 /*
- * Stand-in for the Godot engine: the value types, maths helpers, font and enums that the client
- * uses. Nothing is rendered, so Color and Font only carry what the client gives them.
+ * Stand-in for the Godot engine: the value types, maths helpers, font and mouse buttons that the
+ * client uses. Nothing is rendered, so Color and Font only carry what the client gives them.
  */
 using System;
 using System.Globalization;
@@ -75,7 +75,5 @@ public static class ThemeDB
 {
     public static Font FallbackFont { get; } = new();
 }
-
-public enum Key { None }
 
 public enum MouseButton { None, Left, Right }
