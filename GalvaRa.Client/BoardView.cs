@@ -69,7 +69,7 @@ public partial class BoardView : Control
     /// </summary>
     public float CellSize => Planning
         ? Mathf.Min(Size.X, Size.Y) / Math.Max(Game.Plan?.Area.Width ?? 9, Game.Plan?.Area.Height ?? 9)
-        : Mathf.Min((Size.X - 40) / 44, (Size.Y - 90) / 30);
+        : Mathf.Min((Size.X - 40) / World.Width, (Size.Y - 90) / World.Height);
 
     /// <summary>
     /// Splits the leftover space evenly on both sides. With 920×690 and a cell size of 20, the
@@ -78,7 +78,7 @@ public partial class BoardView : Control
     public Vector2 Origin => Planning
         ? new Vector2((Size.X - (Game.Plan?.Area.Width ?? 9) * CellSize) / 2,
             (Size.Y - (Game.Plan?.Area.Height ?? 9) * CellSize) / 2)
-        : new((Size.X - 44 * CellSize) / 2, (Size.Y - 30 * CellSize) / 2);
+        : new((Size.X - World.Width * CellSize) / 2, (Size.Y - World.Height * CellSize) / 2);
 
     /// <summary>
     /// Points are fractional, so unit positions and shot ends can land between cell corners.
@@ -92,7 +92,7 @@ public partial class BoardView : Control
 
     bool Inside(Cell c) => Planning
         ? Game.Plan?.Area.Contains(c) == true
-        : c.X is >= 0 and < 44 && c.Y is >= 0 and < 30;
+        : c.X is >= 0 and < World.Width && c.Y is >= 0 and < World.Height;
 
     /// <summary>
     /// Called when a right-click order interrupts a drag; clearing _last makes the next line start
@@ -131,8 +131,8 @@ public partial class BoardView : Control
         var w = Game.World;
         float z = CellSize;
         DrawRect(new Rect2(Vector2.Zero, Size), new Color("091221"));
-        for (int y = 0; y < 30; y++)
-            for (int x = 0; x < 44; x++)
+        for (int y = 0; y < World.Height; y++)
+            for (int x = 0; x < World.Width; x++)
             {
                 var p = Screen(new Cell(x, y));
                 var r = new Rect2(p, Vector2.One * z);
@@ -261,10 +261,10 @@ public partial class BoardView : Control
                 Text(pos, tail, Game.Green);
             }
         }
-        // 30 * z / 2 is half the board height; subtracting 20 centres the 40-pixel banner on it.
+        // Half the board height, less 20, centres the 40-pixel banner on it.
         if (Game.Frozen && !AreaDragging)
         {
-            var rect = new Rect2(new(Origin.X, Origin.Y + 30 * z / 2 - 20), new(44 * z, 40));
+            var rect = new Rect2(new(Origin.X, Origin.Y + World.Height * z / 2 - 20), new(World.Width * z, 40));
             DrawRect(rect, new Color(0, 0, 0, .65f));
             Text(rect.Position + new Vector2(rect.Size.X / 2 - 75, 26), "SIMULATION PAUSED", new Color("b4c8e1"), 14);
         }
@@ -463,7 +463,7 @@ public partial class BoardView : Control
     void ApplyLine(Cell c)
     {
         // Clamped to the 44×30 board so a drag past the edge still ends at the border.
-        c = new(Math.Clamp(c.X, 0, 43), Math.Clamp(c.Y, 0, 29));
+        c = new(Math.Clamp(c.X, 0, World.Width - 1), Math.Clamp(c.Y, 0, World.Height - 1));
         var cur = _last ?? c;
         // Steps along x first, then y, one cell at a time, tracing an L. From (2,3) to (5,1) it
         // applies (3,3), (4,3), (5,3), (5,2) and (5,1); the starting cell is not applied again.

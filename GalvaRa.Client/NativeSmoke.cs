@@ -67,7 +67,7 @@ public static class NativeSmoke
         Unit builder = game.World.Units[0];
         builder.Position = new Point(17,15); builder.M = 100; builder.E = 180;
         // 600 ticks of 0.05 give 30 simulated seconds.
-        for (int i = 0; i < 600; i++) game.World.Tick(0.05);
+        for (int i = 0; i < 600; i++) game.World.Tick(World.Step);
         Check(!barracks.Converting && barracks.Efficiency > .99, "native construction");
 
         // Selection: friendly marquee, Shift union/toggle and mixed reverse attack order.

@@ -46,8 +46,8 @@ public readonly record struct Area(int X, int Y, int Width, int Height)
     public static Area Drag(Cell a, Cell b)
     {
         // One-tile commands stay one tile long; stretched ducts stop at the 9x9 build limit.
-        int nx = Math.Clamp(a.X + Math.Clamp(b.X - a.X, -8, 8), 0, 43);
-        int ny = Math.Clamp(a.Y + Math.Clamp(b.Y - a.Y, -8, 8), 0, 29);
+        int nx = Math.Clamp(a.X + Math.Clamp(b.X - a.X, -8, 8), 0, World.Width - 1);
+        int ny = Math.Clamp(a.Y + Math.Clamp(b.Y - a.Y, -8, 8), 0, World.Height - 1);
         // The end point is first kept within 8 tiles of a on each axis, then clamped to columns 0
         // to 43 and rows 0 to 29, so a=(40,5) and b=(50,5) give nx=43 and Area(40,5,4,1); the
         // start a itself is never clamped.

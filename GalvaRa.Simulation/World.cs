@@ -312,7 +312,7 @@ public sealed class World
             Spend(stores, m * step * scaleCraft, en * step * scaleCraft); b.Production += step * scaleCraft; Rates.MetalDemand += m * step * scaleCraft / dt; Rates.EnergyDemand += en * step * scaleCraft / dt; b.Status = scaleCraft < .98 ? "Production / supply shortage" : "Training";
             // The new unit appears two rows below the building's lowest tile, clamped inside the
             // map.
-            if (b.Production >= .999999) { AddUnit(type, new(Math.Min(43, b.Origin.X + 1), Math.Min(29, b.Tiles.Max(t => t.Cell.Y) + 2)), false); b.Queue.Dequeue(); b.Production = 0; }
+            if (b.Production >= .999999) { AddUnit(type, new(Math.Min(Width - 1, b.Origin.X + 1), Math.Min(Height - 1, b.Tiles.Max(t => t.Cell.Y) + 2)), false); b.Queue.Dequeue(); b.Production = 0; }
         }
     }
     void Combat(Unit u, double dt)
