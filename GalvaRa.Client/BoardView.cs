@@ -244,9 +244,7 @@ public partial class BoardView : Control
                 var rect = new Rect2(Screen(area.Origin), new Vector2(area.Width, area.Height) * z);
                 DrawRect(rect, new Color(Game.Cyan, .12f));
                 DrawRect(rect, Game.Cyan, false, 1);
-                var tail = $"{area.Width} × {area.Height} · release to plan";
-                var pos = rect.Position - new Vector2(0, 8);
-                Text(pos, tail, Game.Cyan);
+                Text(rect.Position - new Vector2(0, 8), $"{area.Width} × {area.Height} · release to plan", Game.Cyan);
             }
             else if (Game.Tool == 0)
             {
@@ -256,9 +254,7 @@ public partial class BoardView : Control
                 DrawRect(rect, new Color(Game.Green, .1f));
                 DrawRect(rect, Game.Green, false, 1);
                 // The count is recomputed every frame from the live box.
-                var tail = $"{w.BoxUnits(_start, _end).Count} units{(_shift ? " · add" : "")}";
-                var pos = rect.Position - new Vector2(0, 8);
-                Text(pos, tail, Game.Green);
+                Text(rect.Position - new Vector2(0, 8), $"{w.BoxUnits(_start, _end).Count} units{(_shift ? " · add" : "")}", Game.Green);
             }
         }
         // Half the board height, less 20, centres the 40-pixel banner on it.
