@@ -146,14 +146,14 @@ public sealed class World
     {
         if (!_topologyDirty) return; _topologyDirty = false; TopologyBuilds++;
         Networks.Clear(); foreach (var b in Buildings) b.Network = -1;
-        var nodes = Buildings.Where(b => b.Tiles.Any(t => t.Intact)).Select<Building, (Building?, Tile?)>(b => (b, null)).Concat(Wires.Where(t => t.Intact).Select<Tile, (Building?, Tile?)>(t => (null, t))).ToList();
-        // F finds a root with path halving.
-        var parent = Enumerable.Range(0, nodes.Count).ToArray(); int F(int i) { while (parent[i] != i) i = parent[i] = parent[parent[i]]; return i; }
+        var nodes = Buildings.Where(b => b.Tiles.Any(t => t.Intact)).Select<Building, (Building? Building, Tile? Wire)>(b => (b, null)).Concat(Wires.Where(t => t.Intact).Select<Tile, (Building? Building, Tile? Wire)>(t => (null, t))).ToList();
+        // Find returns a node's root, halving the path on the way.
+        var parent = Enumerable.Range(0, nodes.Count).ToArray(); int Find(int i) { while (parent[i] != i) i = parent[i] = parent[parent[i]]; return i; }
         var at = new Dictionary<Cell, int>();
-        for (int i = 0; i < nodes.Count; i++) foreach (var t in (nodes[i].Item1?.Tiles.Where(t => t.Intact) ?? [nodes[i].Item2!])) at[t.Cell] = i;
-        foreach (var (c, i) in at) foreach (var d in new Cell[] { new(1, 0), new(0, 1) }) if (at.TryGetValue(c + d, out var j)) parent[F(i)] = F(j);
+        for (int i = 0; i < nodes.Count; i++) foreach (var t in (nodes[i].Building?.Tiles.Where(t => t.Intact) ?? [nodes[i].Wire!])) at[t.Cell] = i;
+        foreach (var (c, i) in at) foreach (var d in new Cell[] { new(1, 0), new(0, 1) }) if (at.TryGetValue(c + d, out var j)) parent[Find(i)] = Find(j);
         var groups = new Dictionary<int, Network>();
-        for (int i = 0; i < nodes.Count; i++) { int r = F(i); if (!groups.TryGetValue(r, out var n)) Networks.Add(groups[r] = n = new()); if (nodes[i].Item1 is { } b) n.Buildings.Add(b); else n.Wires.Add(nodes[i].Item2!); }
+        for (int i = 0; i < nodes.Count; i++) { int r = Find(i); if (!groups.TryGetValue(r, out var n)) Networks.Add(groups[r] = n = new()); if (nodes[i].Building is { } b) n.Buildings.Add(b); else n.Wires.Add(nodes[i].Wire!); }
         for (int i = 0; i < Networks.Count; i++) { foreach (var b in Networks[i].Buildings) b.Network = i; foreach (var t in Networks[i].Wires) t.Network = i; }
     }
     /// <summary>
@@ -179,7 +179,7 @@ public sealed class World
     /// Returns used slots, with siege counting 2, and the cap: hub 6, housing 8 or 18 at tier 2,
     /// each times efficiency. A hub at 1 plus a tier-2 housing at 0.5 gives 6 + 9 = 15.
     /// </summary>
-    public (int, double) Population => (Units.Where(u => !u.Enemy && u.Hp > 0).Sum(u => u.Type == "siege" ? 2 : 1), Buildings.Sum(b => (b.Type == "hub" ? 6 : b.Type == "housing" ? b.Tier == 2 ? 18 : 8 : 0) * b.Efficiency));
+    public (int Used, double Cap) Population => (Units.Where(u => !u.Enemy && u.Hp > 0).Sum(u => u.Type == "siege" ? 2 : 1), Buildings.Sum(b => (b.Type == "hub" ? 6 : b.Type == "housing" ? b.Tier == 2 ? 18 : 8 : 0) * b.Efficiency));
     /// <summary>
     /// Builders only train at hubs and pulse or siege only at barracks; each queue holds at most 8.
     /// </summary>
@@ -304,7 +304,7 @@ public sealed class World
             if (b.Queue.Count == 0 || b.Type is not ("hub" or "barracks")) continue;
             // Training pauses before spending anything while the next unit would exceed the
             // population cap.
-            var type = b.Queue.Peek(); var pop = Population; if (pop.Item1 + (type == "siege" ? 2 : 1) > pop.Item2) { b.Status = "Population full"; continue; }
+            var type = b.Queue.Peek(); var pop = Population; if (pop.Used + (type == "siege" ? 2 : 1) > pop.Cap) { b.Status = "Population full"; continue; }
             // Builders cost 45/70 over 8 s, siege 65/85 over 12 s, and the rest 25/35 over 6 s.
             // Step is the fraction earned, dt × Active × Tier / time. A tier-1 barracks at full
             // activity adds about 0.0083 to pulse progress per 0.05 step.
