@@ -4,7 +4,6 @@
  * networks, shots and rates. Stock scales per-unit amounts by a count; Building derives its
  * capacity, export and efficiency from its type, tier and tiles.
  */
-using System.Text.Json;
 
 namespace GalvaRa.Simulation;
 

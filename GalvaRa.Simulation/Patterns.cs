@@ -5,7 +5,6 @@
  * quarter turns and returns the first hit with its core cell. Area.Drag limits a drag to the map,
  * Connected walks the cells over the four Directions, and Tile and Stock hold mutable state.
  */
-using System.Diagnostics.CodeAnalysis;
 
 namespace GalvaRa.Simulation;
 
