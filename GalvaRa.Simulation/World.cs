@@ -195,7 +195,7 @@ public sealed class World
         int c = (int)Math.Ceiling(Math.Sqrt(us.Count)), r = (int)Math.Ceiling((double)us.Count / c);
         // Grid spacing is 0.9, centred on the target and clamped inside the map. For 5 units at
         // (10,10), x0 = 10 − 0.9 = 9.1 and y0 = 10 − 0.45 = 9.55.
-        double x0 = Math.Max(.3, Math.Min(43.7 - (c - 1) * .9, target.X - (c - 1) * .45)), y0 = Math.Max(.3, Math.Min(29.7 - (r - 1) * .9, target.Y - (r - 1) * .45));
+        double x0 = Math.Max(.3, Math.Min(Width - .3 - (c - 1) * .9, target.X - (c - 1) * .45)), y0 = Math.Max(.3, Math.Min(Height - .3 - (r - 1) * .9, target.Y - (r - 1) * .45));
         // Non-builders under an attack order all aim at the target cell's centre; the rest get a
         // formation slot, and any job or refill is dropped.
         for (int i = 0; i < us.Count; i++) { var u = us[i]; u.Order = attack && u.Type != "builder" ? new(target.Floor.Centre, true) : new(new(x0 + i % c * .9, y0 + i / c * .9), false); u.Job = null; u.Refill = null; }
